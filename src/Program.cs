@@ -44,7 +44,7 @@ class Program
         }
 
         var service = new AppUpdateService(urlOverride);
-        var report = service.CheckAndUpdateAsync(force: false).GetAwaiter().GetResult();
+        var report = service.CheckAndUpdateAsync().GetAwaiter().GetResult();
         Console.WriteLine(report.Message);
         // Only an Error report gives exit code 1.
         return report.Kind == UpdateReportKind.Error ? 1 : 0;

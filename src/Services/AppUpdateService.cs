@@ -155,7 +155,7 @@ public sealed class AppUpdateService
                 return new UpdateReport(UpdateReportKind.UpToDate, $"Catomania {current} is up to date.");
             }
 
-            await _updateManager.DownloadUpdatesAsync(update, cancellationToken: cancellationToken).ConfigureAwait(false);
+            await _updateManager.DownloadUpdatesAsync(update, cancelToken: cancellationToken).ConfigureAwait(false);
             if (restartAfterUpdate)
             {
                 _updateManager.ApplyUpdatesAndRestart(update);

@@ -393,7 +393,7 @@ public sealed partial class AnimalWindow : Window, IAnimalHost, IAnimalCommands,
                 return;
             }
 
-            var result = await updateService.CheckAndUpdateAsync(allowPrereleases: true);
+            var result = await updateService.CheckAndUpdateAsync(restartAfterUpdate: true);
             if (silent)
             {
                 if (result.Kind == UpdateReportKind.Error)

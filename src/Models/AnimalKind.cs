@@ -1,0 +1,7 @@
+namespace Catomania.Models;
+
+/// <summary>Animals the pet can be.</summary>
+public enum AnimalKind
+{
+    Cat,
+}

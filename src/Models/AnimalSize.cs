@@ -1,0 +1,9 @@
+namespace Catomania.Models;
+
+/// <summary>Render sizes, declared from smallest to largest.</summary>
+public enum AnimalSize
+{
+    Small,
+    Medium,
+    Large,
+}
