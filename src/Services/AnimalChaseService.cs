@@ -79,9 +79,11 @@ public sealed class AnimalChaseService : IDisposable
 
     public void ApplySettings()
     {
-        // Sleep delay is held to at least one second so a zero or negative setting cannot make the
-        // animal sleep at once.
-        _simulator.Options.SleepAfterSeconds = Math.Max(1, _settings.SleepAfterSeconds);
+        // A zero or negative setting disables sleeping: the cursor idle time never reaches
+        // infinity.
+        _simulator.Options.SleepAfterSeconds = _settings.SleepAfterSeconds > 0
+            ? _settings.SleepAfterSeconds
+            : double.PositiveInfinity;
     }
 
     public void Recenter()

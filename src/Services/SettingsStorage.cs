@@ -40,7 +40,9 @@ public sealed class SettingsStorage
     /// </summary>
     public static string GetDefaultDirectoryPath() =>
         Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+            Environment.GetFolderPath(
+                Environment.SpecialFolder.ApplicationData,
+                Environment.SpecialFolderOption.DoNotVerify),
             DirectoryName);
 
     /// <summary>Loads stored settings, falling back to defaults when missing or corrupt.</summary>
