@@ -9,35 +9,24 @@ public sealed class SettingsStorageTests
     public void Settings_round_trip_through_the_config_folder_under_home_even_before_it_exists()
     {
         var home = Directory.CreateTempSubdirectory("catomania-home-").FullName;
-        var oldHome = Environment.GetEnvironmentVariable("HOME");
-        var oldConfigHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
-        Environment.SetEnvironmentVariable("HOME", home);
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
-        try
+        using var environment = new EnvironmentScope(("HOME", home), ("XDG_CONFIG_HOME", null));
+        new SettingsStorage().Save(new AppSettings
         {
-            new SettingsStorage().Save(new AppSettings
-            {
-                ColorScheme = CatColorScheme.Gray,
-                Speed = AnimalSpeed.Fast,
-                Size = AnimalSize.Small,
-                AlwaysOnTop = false,
-                Paused = true,
-                SleepAfterSeconds = 0,
-            });
+            ColorScheme = CatColorScheme.Gray,
+            Speed = AnimalSpeed.Fast,
+            Size = AnimalSize.Small,
+            AlwaysOnTop = false,
+            Paused = true,
+            SleepAfterSeconds = 0,
+        });
 
-            var storage = new SettingsStorage();
-            Assert.Equal(Path.Combine(home, ".config", "Catomania", "settings.json"), storage.FilePath);
-            Assert.True(File.Exists(storage.FilePath));
-            var loaded = storage.Load();
-            Assert.Equal(
-                (CatColorScheme.Gray, AnimalSpeed.Fast, AnimalSize.Small, false, true, 0),
-                (loaded.ColorScheme, loaded.Speed, loaded.Size, loaded.AlwaysOnTop, loaded.Paused, loaded.SleepAfterSeconds));
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("HOME", oldHome);
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", oldConfigHome);
-        }
+        var storage = new SettingsStorage();
+        Assert.Equal(Path.Combine(home, ".config", "Catomania", "settings.json"), storage.FilePath);
+        Assert.True(File.Exists(storage.FilePath));
+        var loaded = storage.Load();
+        Assert.Equal(
+            (CatColorScheme.Gray, AnimalSpeed.Fast, AnimalSize.Small, false, true, 0),
+            (loaded.ColorScheme, loaded.Speed, loaded.Size, loaded.AlwaysOnTop, loaded.Paused, loaded.SleepAfterSeconds));
     }
 
     [Theory]
