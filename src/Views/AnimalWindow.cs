@@ -203,7 +203,7 @@ public sealed partial class AnimalWindow : Window, IAnimalHost, IAnimalCommands,
 
         _isDragging = true;
         _dragWindowPosition = Position;
-        _dragPointerPosition = this.PointToScreen(e.GetPosition(this));
+        _dragPointerPosition = GetPointerScreenPosition(e);
         e.Pointer.Capture(this);
     }
 
@@ -217,7 +217,7 @@ public sealed partial class AnimalWindow : Window, IAnimalHost, IAnimalCommands,
             return;
         }
 
-        var currentPointerPosition = this.PointToScreen(e.GetPosition(this));
+        var currentPointerPosition = GetPointerScreenPosition(e);
         // The offset is measured from the positions captured at press time, not from the previous
         // move, so rounding errors do not build up while dragging.
         Position = new PixelPoint(
@@ -561,6 +561,13 @@ public sealed partial class AnimalWindow : Window, IAnimalHost, IAnimalCommands,
             (int)Math.Round(center.X - spriteSize.X / 2),
             (int)Math.Round(center.Y - spriteSize.Y / 2));
     }
+
+    // Read from the cursor providers, not from PointToScreen: while the window moves, Avalonia's
+    // Position can lag behind the point the system reports relative to the window.
+    private PixelPoint GetPointerScreenPosition(PointerEventArgs e) =>
+        _cursorPositionProvider.TryGetPosition(out var position)
+            ? new PixelPoint((int)Math.Round(position.X), (int)Math.Round(position.Y))
+            : this.PointToScreen(e.GetPosition(this));
 
     private void ReportCursorPosition(PointerEventArgs e)
     {

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Runtime.InteropServices;
 using Avalonia;
 using Avalonia.Controls;
@@ -108,6 +109,78 @@ public sealed class AppTests
         window.MouseWheel(new Point(50, 50), new Vector(0, -1));
         Assert.Equal(AnimalSize.Small, PetApp.Saved().Size);
         Assert.Equal(AnimalSize.Small.ToLogicalSize(), window.Width);
+    }
+
+    /// <summary>
+    /// On X11 the pet's Position lags behind the pointer events of a moving window, so the drag
+    /// is checked on a real X server, with the pet started as its own process.
+    /// </summary>
+    [Fact]
+    public void Dragging_on_X11_keeps_the_cat_under_the_pointer()
+    {
+        using var xvfb = Process.Start(new ProcessStartInfo("Xvfb", "-displayfd 1 -noreset -screen 0 1280x1024x24")
+        {
+            RedirectStandardOutput = true,
+        })!;
+        var display = ":" + xvfb.StandardOutput.ReadLine();
+        var configHome = Directory.CreateTempSubdirectory("catomania-x11-").FullName;
+        new SettingsStorage(Path.Combine(configHome, SettingsStorage.DirectoryName)).Save(new AppSettings { Paused = true });
+        var start = new ProcessStartInfo("dotnet", typeof(App).Assembly.Location) { Environment = { ["DISPLAY"] = display, ["XDG_CONFIG_HOME"] = configHome } };
+        foreach (var name in new[] { "WAYLAND_DISPLAY", "XDG_SESSION_TYPE", "DBUS_SESSION_BUS_ADDRESS" })
+        {
+            start.Environment.Remove(name);
+        }
+
+        using var pet = Process.Start(start)!;
+        try
+        {
+            string Xdotool(string arguments)
+            {
+                using var process = Process.Start(new ProcessStartInfo("xdotool", arguments)
+                {
+                    RedirectStandardOutput = true,
+                    Environment = { ["DISPLAY"] = display },
+                })!;
+                var output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                return output;
+            }
+
+            var window = Xdotool($"search --sync --onlyvisible --pid {pet.Id}").Split('\n')[0];
+            PixelPoint Center()
+            {
+                var geometry = Xdotool($"getwindowgeometry --shell {window}").Split('\n', StringSplitOptions.RemoveEmptyEntries)
+                    .Select(line => line.Split('=')).ToDictionary(pair => pair[0], pair => int.Parse(pair[1]));
+                return new PixelPoint(geometry["X"] + geometry["WIDTH"] / 2, geometry["Y"] + geometry["HEIGHT"] / 2);
+            }
+
+            void AssertCenterReaches(PixelPoint expected)
+            {
+                var deadline = DateTime.UtcNow.AddSeconds(5);
+                while (Center() is var center && (Math.Abs(center.X - expected.X) > 3 || Math.Abs(center.Y - expected.Y) > 3))
+                {
+                    Assert.True(DateTime.UtcNow < deadline, $"the centre is at {center}, not at {expected}");
+                    Thread.Sleep(50);
+                }
+            }
+
+            var pressed = Center();
+            Xdotool($"mousemove {pressed.X} {pressed.Y} sleep 0.3 mousedown 1 sleep 0.3");
+            for (var step = 1; step <= 5; step++)
+            {
+                var pointer = new PixelPoint(pressed.X + 60 * step, pressed.Y + 40 * step);
+                Xdotool($"mousemove {pointer.X} {pointer.Y}");
+                AssertCenterReaches(pointer);
+            }
+
+            Xdotool("mouseup 1 sleep 0.5");
+            AssertCenterReaches(new PixelPoint(pressed.X + 300, pressed.Y + 200));
+        }
+        finally
+        {
+            pet.Kill();
+            xvfb.Kill();
+        }
     }
 
     private static object? SettingOf(AppSettings settings, object value) => value switch
