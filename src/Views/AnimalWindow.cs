@@ -203,7 +203,7 @@ public sealed partial class AnimalWindow : Window, IAnimalHost, IAnimalCommands,
 
         _isDragging = true;
         _dragWindowPosition = Position;
-        _dragPointerPosition = GetPointerScreenPosition(e);
+        _dragPointerPosition = GetPointerScreenPosition();
         e.Pointer.Capture(this);
     }
 
@@ -217,7 +217,7 @@ public sealed partial class AnimalWindow : Window, IAnimalHost, IAnimalCommands,
             return;
         }
 
-        var currentPointerPosition = GetPointerScreenPosition(e);
+        var currentPointerPosition = GetPointerScreenPosition();
         // The offset is measured from the positions captured at press time, not from the previous
         // move, so rounding errors do not build up while dragging.
         Position = new PixelPoint(
@@ -563,11 +563,14 @@ public sealed partial class AnimalWindow : Window, IAnimalHost, IAnimalCommands,
     }
 
     // Read from the cursor providers, not from PointToScreen: while the window moves, Avalonia's
-    // Position can lag behind the point the system reports relative to the window.
-    private PixelPoint GetPointerScreenPosition(PointerEventArgs e) =>
-        _cursorPositionProvider.TryGetPosition(out var position)
-            ? new PixelPoint((int)Math.Round(position.X), (int)Math.Round(position.Y))
-            : this.PointToScreen(e.GetPosition(this));
+    // Position can lag behind the point the system reports relative to the window. The chain
+    // always answers here, because ReportCursorPosition has just fed its window fallback with
+    // this event's PointToScreen point.
+    private PixelPoint GetPointerScreenPosition()
+    {
+        _cursorPositionProvider.TryGetPosition(out var position);
+        return new PixelPoint((int)Math.Round(position.X), (int)Math.Round(position.Y));
+    }
 
     private void ReportCursorPosition(PointerEventArgs e)
     {
