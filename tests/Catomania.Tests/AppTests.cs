@@ -118,11 +118,7 @@ public sealed class AppTests
     [Fact]
     public void Dragging_on_X11_keeps_the_cat_under_the_pointer()
     {
-        using var xvfb = Process.Start(new ProcessStartInfo("Xvfb", "-displayfd 1 -noreset -screen 0 1280x1024x24")
-        {
-            RedirectStandardOutput = true,
-        })!;
-        var display = ":" + xvfb.StandardOutput.ReadLine();
+        using var xvfb = TestAppBuilder.StartXvfb("1280x1024", out var display);
         var configHome = Directory.CreateTempSubdirectory("catomania-x11-").FullName;
         new SettingsStorage(Path.Combine(configHome, SettingsStorage.DirectoryName)).Save(new AppSettings { Paused = true });
         var start = new ProcessStartInfo("dotnet", typeof(App).Assembly.Location) { Environment = { ["DISPLAY"] = display, ["XDG_CONFIG_HOME"] = configHome } };

@@ -17,11 +17,7 @@ public sealed class CursorProviderTests(CursorProviderTests.PrivateBus bus) : IC
     [Fact]
     public void The_default_stack_tracks_the_X11_pointer()
     {
-        using var xvfb = Process.Start(new ProcessStartInfo("Xvfb", "-displayfd 1 -noreset -screen 0 800x600x24")
-        {
-            RedirectStandardOutput = true,
-        })!;
-        var display = ":" + xvfb.StandardOutput.ReadLine();
+        using var xvfb = TestAppBuilder.StartXvfb("800x600", out var display);
         TestAppBuilder.SetNativeEnvironment("DISPLAY", display);
         try
         {

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Runtime.InteropServices;
 using Avalonia;
 using Avalonia.Headless;
@@ -33,6 +34,17 @@ public static class TestAppBuilder
     {
         Environment.SetEnvironmentVariable(name, value);
         _ = value is null ? unsetenv(name) : setenv(name, value, 1);
+    }
+
+    /// <summary>Starts an X server of its own on a free display and returns it with its name.</summary>
+    public static Process StartXvfb(string size, out string display)
+    {
+        var xvfb = Process.Start(new ProcessStartInfo("Xvfb", $"-displayfd 1 -noreset -screen 0 {size}x24")
+        {
+            RedirectStandardOutput = true,
+        })!;
+        display = ":" + xvfb.StandardOutput.ReadLine();
+        return xvfb;
     }
 
     [DllImport("libc")]
