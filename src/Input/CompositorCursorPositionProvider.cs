@@ -233,12 +233,13 @@ public abstract class CompositorCursorPositionProvider : ICursorPositionProvider
                 ?? throw new InvalidOperationException("The session bus address is not set.");
             var connection = new DBusConnection(address);
             await connection.ConnectAsync().ConfigureAwait(false);
-            // Stored before the disposed check so Dispose, if it ran meanwhile, or a later query
-            // can still see and release the connection.
+            // Stored before the disposed check so a later Dispose or query can see the connection;
+            // if Dispose ran meanwhile, it found none, so the connection is released here.
             _connection = connection;
 
             if (_disposed)
             {
+                connection.Dispose();
                 return;
             }
 

@@ -77,6 +77,29 @@ public sealed class CursorProviderTests(CursorProviderTests.PrivateBus bus) : IC
     }
 
     [Fact]
+    public async Task Quitting_while_the_KWin_tracker_still_connects_releases_its_bus_connection()
+    {
+        var observer = await StartPeerAsync("org.catomania.Observer", "/", _ => { });
+        var owners = new ConcurrentQueue<(string Name, bool Owned)>();
+        using var watch = await observer.WatchSignalAsync("org.freedesktop.DBus", "/org/freedesktop/DBus", "org.freedesktop.DBus", "NameOwnerChanged",
+            static (Message message, object? _) =>
+            {
+                var reader = message.GetBodyReader();
+                var name = reader.ReadString();
+                reader.ReadString();
+                return (name, reader.ReadString().Length > 0);
+            },
+            (Notification<(string Name, bool Owned)> change) => owners.Enqueue(change.Value), ObserverFlags.None, emitOnCapturedContext: false);
+        var cursor = CreateDefault("wayland", "KDE");
+
+        // The first query starts connecting in the background; the pet quits before it is done.
+        Assert.False(cursor.TryGetPosition(out _));
+        cursor.Dispose();
+        await WaitUntil(() => owners.Any(owner => owner.Owned)
+            && owners.Where(owner => owner.Owned).All(owner => owners.Contains((owner.Name, false))));
+    }
+
+    [Fact]
     public async Task The_GNOME_Shell_extension_is_installed_enabled_and_polled()
     {
         var enabled = new ConcurrentQueue<string>();
