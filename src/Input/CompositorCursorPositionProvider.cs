@@ -3,7 +3,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Catomania.Simulation;
 using Tmds.DBus.Protocol;
-using SimulationRect = Catomania.Simulation.SimulationRect;
 
 namespace Catomania.Input;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Catomania.Simulation;
-using SimulationRect = Catomania.Simulation.SimulationRect;
 
 namespace Catomania.Input;
 
