@@ -3,13 +3,14 @@ namespace Catomania.Input;
 using System;
 using System.IO;
 using System.Threading.Tasks;
+using Catomania.Simulation;
 using Tmds.DBus.Protocol;
 
 /// <summary>
 /// Tracks the pointer on KWin by loading a compositor script that calls back over the session bus
 /// with the pointer position and screen bounds.
 /// </summary>
-public sealed class KWinCursorPositionProvider(Func<Simulation.SimulationRect>? screenBoundsProvider = null)
+public sealed class KWinCursorPositionProvider(Func<SimulationRect>? screenBoundsProvider = null)
     : CompositorCursorPositionProvider(screenBoundsProvider)
 {
     public const string ObjectPath = "/org/catomania/CursorTracker";
@@ -35,10 +36,10 @@ public sealed class KWinCursorPositionProvider(Func<Simulation.SimulationRect>? 
         return reader.ReadToEnd().Replace(ServicePlaceholder, service, StringComparison.Ordinal);
     }
 
-    internal static bool TryReadPosition(Message message, out Simulation.ScreenPoint position, out Simulation.SimulationRect bounds)
+    internal static bool TryReadPosition(Message message, out ScreenPoint position, out SimulationRect bounds)
     {
-        position = Simulation.ScreenPoint.Zero;
-        bounds = Simulation.SimulationRect.Empty;
+        position = ScreenPoint.Zero;
+        bounds = SimulationRect.Empty;
 
         var signature = message.SignatureAsString;
 
@@ -63,8 +64,8 @@ public sealed class KWinCursorPositionProvider(Func<Simulation.SimulationRect>? 
 
         // Body order is x, y, then the four bounds values in the order SimulationRect's
         // constructor takes them.
-        position = new Simulation.ScreenPoint(values[0], values[1]);
-        bounds = new Simulation.SimulationRect(values[2], values[3], values[4], values[5]);
+        position = new ScreenPoint(values[0], values[1]);
+        bounds = new SimulationRect(values[2], values[3], values[4], values[5]);
 
         return true;
     }

@@ -2,6 +2,7 @@ namespace Catomania.Input;
 
 using System;
 using System.Runtime.InteropServices;
+using Catomania.Simulation;
 
 public sealed class Win32CursorPositionProvider : ICursorPositionProvider
 {
@@ -12,9 +13,9 @@ public sealed class Win32CursorPositionProvider : ICursorPositionProvider
     /// </summary>
     public bool IsAvailable => RuntimeInformation.IsOSPlatform(OSPlatform.Windows);
 
-    public bool TryGetPosition(out Simulation.ScreenPoint position)
+    public bool TryGetPosition(out ScreenPoint position)
     {
-        position = Simulation.ScreenPoint.Zero;
+        position = ScreenPoint.Zero;
 
         if (!IsAvailable)
         {
@@ -28,7 +29,7 @@ public sealed class Win32CursorPositionProvider : ICursorPositionProvider
                 return false;
             }
 
-            position = new Simulation.ScreenPoint(point.X, point.Y);
+            position = new ScreenPoint(point.X, point.Y);
             return true;
         }
         catch (DllNotFoundException)
