@@ -28,11 +28,11 @@ public static class CursorPositionProviderFactory
         {
             // A compositor backend is added only for KDE or GNOME Wayland sessions; X11 is still
             // appended after it for XWayland or X11 sessions.
-            if (LinuxDesktop.IsWaylandSession && LinuxDesktop.IsCurrentDesktop("KDE"))
+            if (LinuxDesktop.IsWaylandSession && LinuxDesktop.IsCurrentDesktop(LinuxDesktop.Kde))
             {
                 providers.Add(new KWinCursorPositionProvider(screenBoundsProvider));
             }
-            else if (LinuxDesktop.IsWaylandSession && LinuxDesktop.IsCurrentDesktop("GNOME"))
+            else if (LinuxDesktop.IsWaylandSession && LinuxDesktop.IsCurrentDesktop(LinuxDesktop.Gnome))
             {
                 providers.Add(new GnomeShellCursorPositionProvider(screenBoundsProvider));
             }
