@@ -24,9 +24,7 @@ public abstract class Animal
     {
         ArgumentNullException.ThrowIfNull(settings);
 
-        // Every setting yields a Cat; the animal setting is read but has no effect on the result.
-        _ = settings.Animal;
-
+        // Every setting yields a Cat, whatever the animal setting says.
         return new Cat(settings.ColorScheme);
     }
 
