@@ -517,10 +517,10 @@ public sealed partial class AnimalWindow : Window, IAnimalHost, IAnimalCommands,
 
         foreach (var screen in Screens?.All ?? [])
         {
-            var bounds2 = screen.Bounds;
+            var screenBounds = screen.Bounds;
             bounds = SimulationRect.Union(
                 bounds,
-                new SimulationRect(bounds2.X, bounds2.Y, bounds2.Width, bounds2.Height));
+                new SimulationRect(screenBounds.X, screenBounds.Y, screenBounds.Width, screenBounds.Height));
         }
 
         return bounds;
