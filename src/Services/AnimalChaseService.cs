@@ -123,7 +123,7 @@ public sealed class AnimalChaseService : IDisposable
         _simulator.Update(deltaSeconds, new AnimalInput(
             CursorPosition: cursorPosition,
             Bounds: _bounds,
-            SpeedMultiplier: AnimalSpeedExtensions.ToMultiplier(_settings.Speed),
+            SpeedMultiplier: _settings.Speed.ToMultiplier(),
             IsDragging: _host.IsDragging,
             IsPaused: _settings.Paused,
             SpriteSize: Math.Min(_host.SpriteSize.X, _host.SpriteSize.Y)));
