@@ -6,7 +6,7 @@ namespace Catomania.Models;
 /// </summary>
 /// <param name="State">Animation state to draw.</param>
 /// <param name="FacingRight">Horizontal orientation.</param>
-/// <param name="Phase">Normalized cycle phase in <c>[0, 1)</c>.</param>
+/// <param name="Phase">Cycle phase in radians, in <c>[0, 4π)</c>.</param>
 /// <param name="IsBlinking">Whether the eyes are currently blinked.</param>
 public readonly record struct AnimalRenderState(
     AnimalAnimationState State,
